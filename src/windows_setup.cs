@@ -216,6 +216,15 @@ namespace TelvoVia
         void SetPath([MarshalAs(UnmanagedType.LPWStr)] string value);
     }
 
+    /// <summary>
+    /// The shell's link object. Creating it asks COM for this class; it is cast to IShellLinkW and
+    /// IPersistFile.
+    /// </summary>
+    [ComImportAttribute, GuidAttribute("00021401-0000-0000-C000-000000000046")]
+    class ShellLinkObject
+    {
+    }
+
     static class Program
     {
         [STAThread]

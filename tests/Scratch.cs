@@ -1,0 +1,58 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using TelvoVia;
+using Xunit;
+
+// The tests share the working directory and environment variables, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TelvoVia.Tests
+{
+    static class Scratch
+    {
+        static readonly string Base = Path.Combine(Path.GetTempPath(), "ixlavel-tests-" + Guid.NewGuid().ToString("N"));
+        public static readonly string Output = AppDomain.CurrentDomain.BaseDirectory;
+
+        // Extract's \\?\ staging path is relative under Mono, so the working directory is moved
+        // out of the project before any test runs.
+        static Scratch()
+        {
+            Directory.CreateDirectory(Base);
+            Environment.CurrentDirectory = Base;
+        }
+
+        public static string Folder()
+        {
+            var folder = Path.Combine(Base, Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>A root holding versions/&lt;version&gt; with its marker and the stand-in app.</summary>
+        public static string VerifiedRoot(out string version)
+        {
+            var root = Folder();
+            version = Path.Combine(root, "versions", Release.Version);
+            Directory.CreateDirectory(version);
+            File.WriteAllText(Path.Combine(version, "ixlavel-installed.sha256"), Release.Sha + "\n");
+            File.Copy(Path.Combine(Output, "Ixlavel LIVE.exe"), Path.Combine(version, "Ixlavel LIVE.exe"));
+            return root;
+        }
+
+        public static Process Mono(string exe, string arguments, string dataHome)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false };
+            info.EnvironmentVariables["XDG_DATA_HOME"] = dataHome;
+            return Process.Start(info);
+        }
+
+        public static string WaitFor(string file, Action pump = null)
+        {
+            for (var start = DateTime.UtcNow; !File.Exists(file) && DateTime.UtcNow - start < TimeSpan.FromSeconds(30); Thread.Sleep(50))
+                if (pump != null) pump();
+            return File.ReadAllText(file);
+        }
+    }
+}
