@@ -50,7 +50,7 @@ namespace TelvoVia.Tests
 
         public static string WaitFor(string file, Action pump = null)
         {
-            for (var start = DateTime.UtcNow; !File.Exists(file) && DateTime.UtcNow - start < TimeSpan.FromSeconds(30); Thread.Sleep(50))
+            for (var start = DateTime.UtcNow; !(File.Exists(file) && new FileInfo(file).Length > 0) && DateTime.UtcNow - start < TimeSpan.FromSeconds(30); Thread.Sleep(50))
                 if (pump != null) pump();
             return File.ReadAllText(file);
         }
