@@ -125,7 +125,7 @@ namespace TelvoVia.Tests
             Assert.True(File.Exists(archive));
             Assert.Empty(Directory.GetDirectories(root, ".install-*"));
 
-            using (new FileStream(Path.Combine(root, ".ixlavel-install.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+            using (new FileStream(Path.Combine(root, ".ixlavel-install.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
                 await Assert.ThrowsAnyAsync<IOException>(() => InstallerCore.Install(root, archive, null, CancellationToken.None));
         }
 
