@@ -13,7 +13,6 @@ namespace TelvoVia.Tests
     static class Scratch
     {
         static readonly string Base = Path.Combine(Path.GetTempPath(), "ixlavel-tests-" + Guid.NewGuid().ToString("N"));
-        public static readonly string Output = AppDomain.CurrentDomain.BaseDirectory;
 
         // Extract's \\?\ staging path is relative under Mono, so the working directory is moved
         // out of the project before any test runs.
@@ -30,14 +29,14 @@ namespace TelvoVia.Tests
             return folder;
         }
 
-        /// <summary>A root holding versions/&lt;version&gt; with its marker and the stand-in app.</summary>
-        public static string VerifiedRoot(out string version)
+        /// <summary>A root (a new folder unless given) holding versions/&lt;version&gt; with its marker and the stand-in app.</summary>
+        public static string VerifiedRoot(out string version, string root = null)
         {
-            var root = Folder();
+            root = root ?? Folder();
             version = Path.Combine(root, "versions", Release.Version);
             Directory.CreateDirectory(version);
             File.WriteAllText(Path.Combine(version, "ixlavel-installed.sha256"), Release.Sha + "\n");
-            File.Copy(Path.Combine(Output, "Ixlavel LIVE.exe"), Path.Combine(version, "Ixlavel LIVE.exe"));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Ixlavel LIVE.exe"), Path.Combine(version, "Ixlavel LIVE.exe"));
             return root;
         }
 
@@ -48,8 +47,10 @@ namespace TelvoVia.Tests
             return Process.Start(info);
         }
 
-        public static string WaitFor(string file, Action pump = null)
+        /// <summary>Waits for the stand-in app's started.txt in the profile that Launch derives from dataHome.</summary>
+        public static string WaitForStart(string dataHome, Action pump = null)
         {
+            var file = Path.Combine(dataHome, "Ixlavel-LIVE", "Data", "started.txt");
             for (var start = DateTime.UtcNow; !(File.Exists(file) && new FileInfo(file).Length > 0) && DateTime.UtcNow - start < TimeSpan.FromSeconds(30); Thread.Sleep(50))
                 if (pump != null) pump();
             return File.ReadAllText(file);

@@ -117,7 +117,7 @@ namespace TelvoVia.Tests
             var data = Scratch.Folder();
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
             InstallerCore.Launch(version);
-            Assert.Equal(version, Scratch.WaitFor(Path.Combine(data, "Ixlavel-LIVE", "Data", "started.txt")));
+            Assert.Equal(version, Scratch.WaitForStart(data));
         }
 
         [Fact]
@@ -131,7 +131,7 @@ namespace TelvoVia.Tests
             var child = Scratch.Mono(Path.Combine(root, "Ixlavel-Start.exe"), "", data);
             Assert.True(child.WaitForExit(60000));
             Assert.Equal(0, child.ExitCode);
-            Assert.Equal(version, Scratch.WaitFor(Path.Combine(data, "Ixlavel-LIVE", "Data", "started.txt")));
+            Assert.Equal(version, Scratch.WaitForStart(data));
         }
 
         [Fact]
@@ -139,18 +139,15 @@ namespace TelvoVia.Tests
         {
             var data = Scratch.Folder();
             var desktop = Scratch.Folder();
-            var root = Path.Combine(data, "Programs", "Ixlavel-LIVE");
-            Directory.CreateDirectory(Path.GetDirectoryName(root));
             string version;
-            Directory.Move(Scratch.VerifiedRoot(out version), root);
-            version = Path.Combine(root, "versions", Release.Version);
+            var root = Scratch.VerifiedRoot(out version, Path.Combine(data, "Programs", "Ixlavel-LIVE"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
             Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", desktop);
             var form = new SetupForm();
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             form.Show();
             form.Controls.OfType<Button>().Single(b => b.Text == "Cài và mở app").PerformClick();
-            Assert.Equal(version, Scratch.WaitFor(Path.Combine(data, "Ixlavel-LIVE", "Data", "started.txt"), Application.DoEvents));
+            Assert.Equal(version, Scratch.WaitForStart(data, Application.DoEvents));
             for (var start = DateTime.UtcNow; !form.IsDisposed && DateTime.UtcNow - start < TimeSpan.FromSeconds(10);) Application.DoEvents();
             Assert.True(form.IsDisposed);
             Assert.True(File.Exists(Path.Combine(root, "Ixlavel-Start.exe")));
