@@ -174,13 +174,13 @@ namespace TelvoVia
             // A partial file larger than the expected size cannot be resumed, so it is deleted and
             // the download starts over from zero; a file of exactly the expected size is left for
             // Verify to check.
-            if (resume > 206480747) { File.Delete(file); resume = 0; }
-            if (resume == 206480747) return;
+            if (resume > Release.Bytes) { File.Delete(file); resume = 0; }
+            if (resume == Release.Bytes) return;
             using (var handler = new HttpClientHandler { AllowAutoRedirect = false })
             using (var http = new HttpClient(handler))
             {
                 http.Timeout = TimeSpan.FromMinutes(25);
-                using (var request = new HttpRequestMessage(HttpMethod.Get, "https://downloads.example/api/app/windows/1.1.0-rc.20.zip"))
+                using (var request = new HttpRequestMessage(HttpMethod.Get, Release.Url))
                 {
                     if (resume > 0) request.Headers.Range = new RangeHeaderValue(resume, null);
                     using (var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancel))
@@ -195,10 +195,10 @@ namespace TelvoVia
                         // and reports the full expected total; otherwise appending would corrupt
                         // the file.
                         if (response.StatusCode == HttpStatusCode.PartialContent &&
-                            (response.Content.Headers.ContentRange == null || response.Content.Headers.ContentRange.From != resume || response.Content.Headers.ContentRange.Length != 206480747))
+                            (response.Content.Headers.ContentRange == null || response.Content.Headers.ContentRange.From != resume || response.Content.Headers.ContentRange.Length != Release.Bytes))
                             throw new InvalidDataException("Máy chủ trả phạm vi tải không đúng.");
                         long? contentLength = response.Content.Headers.ContentLength;
-                        if (contentLength.HasValue && contentLength.Value != (206480747 - resume))
+                        if (contentLength.HasValue && contentLength.Value != Release.Bytes - resume)
                             throw new InvalidDataException("Dung lượng bộ chạy trên web không khớp.");
                         using (var body = await response.Content.ReadAsStreamAsync())
                         using (var output = new FileStream(file, resume > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None, 131072, true))
@@ -210,13 +210,13 @@ namespace TelvoVia
                             while ((n = await body.ReadAsync(buffer, 0, buffer.Length, cancel)) > 0)
                             {
                                 done += n;
-                                if (done > 206480747) throw new InvalidDataException("Máy chủ trả dư dữ liệu.");
+                                if (done > Release.Bytes) throw new InvalidDataException("Máy chủ trả dư dữ liệu.");
                                 await output.WriteAsync(buffer, 0, n, cancel);
-                                if (progress != null) progress(done, 206480747);
+                                if (progress != null) progress(done, Release.Bytes);
                             }
                             // A stream that ends early keeps its bytes on disk, so the next
                             // attempt resumes from where it stopped.
-                            if (done != 206480747) throw new IOException("Tải bị ngắt. Bấm thử lại để tiếp tục phần còn thiếu.");
+                            if (done != Release.Bytes) throw new IOException("Tải bị ngắt. Bấm thử lại để tiếp tục phần còn thiếu.");
                         }
                     }
                 }
@@ -242,12 +242,12 @@ namespace TelvoVia
             SafeDirectory(root);
             Directory.CreateDirectory(root);
             var versions = Path.Combine(root, "versions");
-            var target = Path.Combine(versions, "1.1.0-rc.20");
+            var target = Path.Combine(versions, Release.Version);
             var installed = Path.Combine(target, "ixlavel-installed.sha256");
             Directory.CreateDirectory(versions);
             // The install is treated as done only when both the marker holding the expected hash
             // and the main executable are present.
-            if (File.Exists(installed) && File.ReadAllText(installed).Trim() == "127789a505b51e23b6095a1d7204ec9b8bbb84fa2fc84e24d6c234156433f425" && File.Exists(Path.Combine(target, "Ixlavel LIVE.exe")))
+            if (File.Exists(installed) && File.ReadAllText(installed).Trim() == Release.Sha && File.Exists(Path.Combine(target, "Ixlavel LIVE.exe")))
             {
                 if (progress != null) progress("Bản đã cài sẵn. Không tải lại.", 100);
                 return target;
@@ -258,7 +258,7 @@ namespace TelvoVia
             // Free space needed is the unpacked limit plus, when downloading, the archive size,
             // plus 64 MiB of headroom: 496364109 + 206480747 + 67108864 = 769953720 bytes, which
             // the message rounds up to 735 MiB.
-            var needed = 496364109 + (localArchive == null ? 206480747 : 0) + 67108864L;
+            var needed = Release.Unpacked + (localArchive == null ? Release.Bytes : 0) + 67108864L;
             var drive = new DriveInfo(Path.GetPathRoot(root));
             if (drive.AvailableFreeSpace < needed)
                 throw new IOException("Ổ cài chưa đủ chỗ. Cần khoảng " + Math.Ceiling(needed / 1048576.0) + " MiB trống.");
@@ -270,10 +270,10 @@ namespace TelvoVia
                     await Download(archive, (done, total) => { if (progress != null) progress("Đang tải bộ chạy · " + (done / 1048576.0).ToString("F1") + " / " + (total / 1048576.0).ToString("F1") + " MiB", (int)(done * 70 / total)); }, cancel);
                 cancel.ThrowIfCancellationRequested();
                 if (progress != null) progress("Đang kiểm tra SHA-256…", 72);
-                try { await Task.Run(() => Verify(archive, "127789a505b51e23b6095a1d7204ec9b8bbb84fa2fc84e24d6c234156433f425", 206480747)); }
+                try { await Task.Run(() => Verify(archive, Release.Sha, Release.Bytes)); }
                 catch (InvalidDataException) { if (localArchive == null) File.Delete(archive); throw; }
                 cancel.ThrowIfCancellationRequested();
-                var staged = await Task.Run(() => Extract(archive, stage, "Ixlavel-LIVE-1.1.0-rc.20", 496364109, 6000, (n, total) =>
+                var staged = await Task.Run(() => Extract(archive, stage, Release.Folder, Release.Unpacked, 6000, (n, total) =>
                 {
                     // Extraction fills 75 to 98 percent: 3000 of 6000 entries gives 75 + 11 = 86.
                     if (progress != null) progress("Đang cài bộ chạy · " + n + " / " + total + " tệp", 75 + (n * 23 / total));
@@ -281,7 +281,7 @@ namespace TelvoVia
                 cancel.ThrowIfCancellationRequested();
                 // The marker is written inside the staging folder before the move, so the version
                 // folder only ever appears together with its marker.
-                File.WriteAllText(Path.Combine(staged, "ixlavel-installed.sha256"), "127789a505b51e23b6095a1d7204ec9b8bbb84fa2fc84e24d6c234156433f425");
+                File.WriteAllText(Path.Combine(staged, "ixlavel-installed.sha256"), Release.Sha);
                 SafeDirectory(root);
                 // The folder is moved into place in one step only after extraction has fully
                 // succeeded.
