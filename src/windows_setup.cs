@@ -193,7 +193,7 @@ namespace TelvoVia
     /// A COM interface binds by slot order. These members must keep this exact order and count, or
     /// calls reach the wrong methods.
     /// </summary>
-    [ComImportAttribute, GuidAttribute("000214F9-0000-0000-C000-000000000046"), InterfaceTypeAttribute(ComInterfaceType.InterfaceIsIUnknown)]
+    [ComImport, Guid("000214F9-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     interface IShellLinkW
     {
         void GetPath([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder file, int capacity, IntPtr data, uint flags);
@@ -220,7 +220,7 @@ namespace TelvoVia
     /// The shell's link object. Creating it asks COM for this class; it is cast to IShellLinkW and
     /// IPersistFile.
     /// </summary>
-    [ComImportAttribute, GuidAttribute("00021401-0000-0000-C000-000000000046")]
+    [ComImport, Guid("00021401-0000-0000-C000-000000000046")]
     class ShellLinkObject
     {
     }
