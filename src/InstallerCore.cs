@@ -243,11 +243,11 @@ namespace TelvoVia
             Directory.CreateDirectory(root);
             var versions = Path.Combine(root, "versions");
             var target = Path.Combine(versions, Release.Version);
-            var installed = Path.Combine(target, "ixlavel-installed.sha256");
+            var marker = Path.Combine(target, "ixlavel-installed.sha256");
             Directory.CreateDirectory(versions);
             // The install is treated as done only when both the marker holding the expected hash
             // and the main executable are present.
-            if (File.Exists(installed) && File.ReadAllText(installed).Trim() == Release.Sha && File.Exists(Path.Combine(target, "Ixlavel LIVE.exe")))
+            if (File.Exists(marker) && File.ReadAllText(marker).Trim() == Release.Sha && File.Exists(Path.Combine(target, "Ixlavel LIVE.exe")))
             {
                 if (progress != null) progress("Bản đã cài sẵn. Không tải lại.", 100);
                 return target;
