@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
-using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -323,9 +323,9 @@ namespace TelvoVia
         {
             var profile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ixlavel-LIVE", "Data");
             Directory.CreateDirectory(profile);
-            var info = new System.Diagnostics.ProcessStartInfo(Path.Combine(app, "Ixlavel LIVE.exe")) { WorkingDirectory = app, UseShellExecute = false };
+            var info = new ProcessStartInfo(Path.Combine(app, "Ixlavel LIVE.exe")) { WorkingDirectory = app, UseShellExecute = false };
             info.EnvironmentVariables["IXLAVEL_PROFILE"] = profile;
-            System.Diagnostics.Process.Start(info);
+            Process.Start(info);
         }
     }
 }
